@@ -13,15 +13,6 @@ namespace TelvaLor.Ui.Models
         Ready = 5,
     }
 
-    public enum ConnectTick
-    {
-        Waiting = 0,
-        Connected = 1,
-        StillExpired = 2,
-        Failed = 3,
-        TimedOut = 4,
-    }
-
     public enum PrimaryAction
     {
         None = 0,

@@ -142,7 +142,7 @@ namespace TelvaLor.Ui.ViewModels
         /// Returns null for an empty path or any load failure, so HasImage turns false instead of
         /// throwing.
         /// </summary>
-        public static System.Windows.Media.ImageSource LoadPicture(string path, int width)
+        public static System.Windows.Media.ImageSource LoadPicture(string path, int width = 0)
         {
             if (string.IsNullOrEmpty(path)) return null;
             try
