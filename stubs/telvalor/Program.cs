@@ -4,6 +4,7 @@
 // JSON state file: TELVALOR_STATE, else telvalor-state.json beside this exe. Billing answers
 // unpaid, and support-side chat rows come only from what a test or a try writes into the file.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -299,7 +300,7 @@ namespace TelvaLor.Stub
         private static int Logout(bool keepRouting)
         {
             string revoked = "none";
-            var steps = new System.Collections.Generic.List<object> { new { name = "wipe-account", ok = true } };
+            var steps = new List<object> { new { name = "wipe-account", ok = true } };
             Change(s =>
             {
                 if (s.account.connected) revoked = "revoked";
@@ -472,7 +473,7 @@ namespace TelvaLor.Stub
 
         private static int Sync()
         {
-            var done = new System.Collections.Generic.List<string>();
+            var done = new List<string>();
             Change(s =>
             {
                 // Routing is needed only while some tool is switched on.
