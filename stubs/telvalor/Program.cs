@@ -608,12 +608,13 @@ namespace TelvaLor.Stub
                     });
                     return 0;
                 case "run":
+                    Row run = null;
                     Change(s =>
                     {
-                        Row action = Asked(s.chat, Arg(2), "action");
-                        Append(s.chat, new Row { kind = "answer", @ref = action.seq, state = "done" });
+                        run = Asked(s.chat, Arg(2), "action");
+                        Append(s.chat, new Row { kind = "answer", @ref = run.seq, state = "done" });
                     });
-                    Print(new { ok = true, state = "done" });
+                    Print(new { ok = true, state = "done", run.relaunch, run.ui, run.image });
                     return 0;
                 case "choose":
                     Change(s =>

@@ -217,6 +217,10 @@ namespace TelvaLor.Stub
         public string label;
         public bool known;
         public string image;
+        /// <summary>The app view an approved action opens, such as "account".</summary>
+        public string ui;
+        /// <summary>Whether an approved action restarts the app.</summary>
+        public bool relaunch;
         public string[] options;
         public int? option;
     }
