@@ -93,7 +93,9 @@ namespace TelvaLor.Ui.Services
                     var reads = Task.WhenAll(outTask, errTask);
                     // The drains race cancellation, so a child that hangs with open pipes cannot
                     // block the caller once the token fires.
-                    await Task.WhenAny(reads, Cancelled(ct)).ConfigureAwait(false);
+                    await Task.WhenAny(reads, Cancelled(ct, out var raceOnCancel)).ConfigureAwait(false);
+                    // Released once the race is decided, so a long-lived token keeps no callback per run.
+                    raceOnCancel.Dispose();
 
                     if (ct.IsCancellationRequested)
                     {
@@ -215,12 +217,12 @@ namespace TelvaLor.Ui.Services
         }
 
         // The cancellation signal as a task, so the drains can be raced against it.
-        private static Task Cancelled(CancellationToken ct)
+        private static Task Cancelled(CancellationToken ct, out CancellationTokenRegistration registration)
         {
             var tcs = new TaskCompletionSource<bool>();
             // A token that can never be cancelled gives a task that never completes, so the race
             // is decided by the reads.
-            if (ct.CanBeCanceled) ct.Register(() => tcs.TrySetResult(true));
+            registration = ct.CanBeCanceled ? ct.Register(() => tcs.TrySetResult(true)) : default(CancellationTokenRegistration);
             return tcs.Task;
         }
 
@@ -234,7 +236,13 @@ namespace TelvaLor.Ui.Services
             // Checked after subscribing, so an exit that happened before the handler was attached
             // is still seen.
             if (p.HasExited) tcs.TrySetResult(true);
-            if (ct.CanBeCanceled) ct.Register(() => tcs.TrySetCanceled());
+            if (ct.CanBeCanceled)
+            {
+                CancellationTokenRegistration registration = ct.Register(() => tcs.TrySetCanceled());
+                // Released once the exit or the cancellation decides the task, so a long-lived
+                // token keeps no callback per run.
+                tcs.Task.ContinueWith(t => registration.Dispose());
+            }
             return tcs.Task;
         }
 
