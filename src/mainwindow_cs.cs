@@ -158,8 +158,12 @@ namespace TelvaLor.Ui
                 if (File.Exists(launcher)) System.Diagnostics.Process.Start(launcher);
                 else System.Diagnostics.Process.Start(Assembly.GetExecutingAssembly().Location);
             }
-            catch { }
-            // Close runs even if starting the new process failed.
+            catch (Exception ex)
+            {
+                // Without a new instance the window stays open, so the app does not vanish unseen.
+                System.Windows.MessageBox.Show(this, "ההפעלה מחדש נכשלה:\n" + ex.Message, "TORVAVO Desktop", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             Close();
         }
 
