@@ -66,7 +66,7 @@ public partial class SupportWindow : Window
     {
         // After layout: a CollectionChanged raised DURING ItemsControl's own refresh would
         // scroll to a stale extent and leave the new row below the fold.
-        Dispatcher.BeginInvoke(() => Scroller.ScrollToEnd(), System.Windows.Threading.DispatcherPriority.Background);
+        Dispatcher.BeginInvoke(() => Scroller.ScrollToEnd(), DispatcherPriority.Background);
     }
 
     /// Opens a photo the user sent to support in a preview window.
@@ -77,7 +77,7 @@ public partial class SupportWindow : Window
         if (source == null) return;
 
         var image = new Image { Source = source, Stretch = System.Windows.Media.Stretch.Uniform,
-            FlowDirection = FlowDirection.LeftToRight, Cursor = System.Windows.Input.Cursors.Hand,
+            FlowDirection = FlowDirection.LeftToRight, Cursor = Cursors.Hand,
             ToolTip = "לחיצה מחליפה בין התאמה לחלון לבין גודל מלא" };
         var scroll = new ScrollViewer { Content = image, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             VerticalScrollBarVisibility = ScrollBarVisibility.Disabled, Background = System.Windows.Media.Brushes.Black,
@@ -102,7 +102,7 @@ public partial class SupportWindow : Window
         var w = new Window { Title = "הצילום שנשלח לתמיכה", Owner = this, Width = 1000, Height = 640,
             WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = scroll, Icon = Icon };
         // Escape closes only the preview; the chat window keeps its state.
-        w.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Escape) w.Close(); };
+        w.KeyDown += (_, e) => { if (e.Key == Key.Escape) w.Close(); };
         w.Show();
     }
 

@@ -291,11 +291,8 @@ namespace TelvaLor.Ui.ViewModels
             // surfaces reuse the Claude row's switch.
             foreach (var row in new[] { _rowClaude, _rowCursor })
             {
-                // Copied to a local so the commands keep the id, even though the row's commands
-                // are re-assigned later in SyncRow.
-                var tId = row.Id;
-                row.ActionCommand = new RelayCommand(_ => ToolSwitchAsync(tId, on: true));
-                row.OffCommand = new RelayCommand(_ => ToolSwitchAsync(tId, on: false));
+                row.ActionCommand = new RelayCommand(_ => ToolSwitchAsync(row.Id, on: true));
+                row.OffCommand = new RelayCommand(_ => ToolSwitchAsync(row.Id, on: false));
             }
 
             // The protection switch for the whole Claude suite.
@@ -304,10 +301,9 @@ namespace TelvaLor.Ui.ViewModels
             // --- Access request → the package owner ---------------------------
             foreach (var row in new[] { _rowClaude, _rowVSCode, _rowClaudeSub, _rowDesktop, _rowDesign, _rowOffice, _rowCursor })
             {
-                var r = row;
-                r.RequestCommand = new RelayCommand(_ => { r.RequestOpen = true; r.IsExpanded = true; });
-                r.CancelRequestCommand = new RelayCommand(_ => { r.RequestOpen = false; r.RequestExplanation = ""; });
-                r.SendRequestCommand = new RelayCommand(_ => SendToolRequestAsync(r));
+                row.RequestCommand = new RelayCommand(_ => { row.RequestOpen = true; row.IsExpanded = true; });
+                row.CancelRequestCommand = new RelayCommand(_ => { row.RequestOpen = false; row.RequestExplanation = ""; });
+                row.SendRequestCommand = new RelayCommand(_ => SendToolRequestAsync(row));
             }
         }
 
@@ -348,7 +344,6 @@ namespace TelvaLor.Ui.ViewModels
                 return;
             }
 
-            bool bypass = _bypassed;
             bool enabled = t != null && t.On;
 
             // A refused tool must read as "not available", not "off".
@@ -361,7 +356,7 @@ namespace TelvaLor.Ui.ViewModels
             {
                 // t is non-null here: the early return has handled a null t whenever the tool is
                 // not refused.
-                row.StatusText = bypass && enabled ? "עקיפה" : t.Active ? "מוגן" : "לא פעיל";
+                row.StatusText = _bypassed && enabled ? "עקיפה" : t.Active ? "מוגן" : "לא פעיל";
                 row.StatusTone = t.Active ? Tone.Teal : (t.Present || enabled) ? Tone.Amber : Tone.Muted;
             }
 
@@ -419,7 +414,7 @@ namespace TelvaLor.Ui.ViewModels
                     ? "קרסר לא נמצא במחשב הזה — אפשר להפעיל עכשיו, וזה יחול כשיותקן"
                     : ReferenceEquals(row, _rowDesktop) && DesktopBlocked
                         ? $"Claude Desktop {DesktopBlockedText}"
-                        : (enabled && !t.Active && !bypass) ? "ההגנה מופעלת אך עדיין לא פעילה — המחשב משלים את ההגדרה"
+                        : (enabled && !t.Active && !_bypassed) ? "ההגנה מופעלת אך עדיין לא פעילה — המחשב משלים את ההגדרה"
                             : "";
         }
 
@@ -529,8 +524,7 @@ namespace TelvaLor.Ui.ViewModels
 
         private Task ToolSwitchAsync(string id, bool on)
         {
-            var report = ToolState(id);
-            var name = report?.Name ?? id;
+            var name = ToolState(id)?.Name ?? id;
             return RunBusyAsync(on ? $"מפעיל הגנה על {name}" : $"מכבה הגנה על {name}", async () =>
             {
                 if (!IsConnected) { LogText = "התחבר תחילה כדי להפעיל את ההגנה."; return; }
@@ -1631,11 +1625,9 @@ namespace TelvaLor.Ui.ViewModels
             {
                 if (f != null && !f.ProxyAlive)
                 {
-                    // Heal the proxy only when some relevant tool is enabled.
-                    bool anyEnabled = relevant.Any(t => t.Enabled);
                     // The proxy is healed only when a relevant tool is enabled. Nothing is
                     // restarted for a machine where every tool is switched off.
-                    if (anyEnabled)
+                    if (relevant.Any(t => t.Enabled))
                     {
                         // Fire-and-forget. The 60 s cooldown and the in-flight flag in
                         // TryHealProxyAsync keep repeated reports from stacking repairs.
@@ -1698,7 +1690,7 @@ namespace TelvaLor.Ui.ViewModels
                 else if (!all)
                 {
                     ProtectionTitle = "הגנה חלקית";
-                    ProtectionSub = (string.Join(", ", missing)) + " ללא הגנה";
+                    ProtectionSub = string.Join(", ", missing) + " ללא הגנה";
                     ProtectionBrush = Palette.Amber;
                     IsAtRisk = true;
                     RiskDetail = "ההגנה על " + string.Join(" ו-", missing) + " אינה פעילה — הפעל אותה בשורה של הכלי ב-TORVAVO Store.";

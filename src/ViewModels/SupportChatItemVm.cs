@@ -49,7 +49,7 @@ namespace TelvaLor.Ui.ViewModels
                     o.Chosen = (o.Index == value);
                     // Passed marks the other options once any answer is set; with -1 nothing is
                     // chosen or passed.
-                    o.Passed = value >= 0 && !(o.Index == value);
+                    o.Passed = value >= 0 && o.Index != value;
                 }
                 Raise("CanChoose");
                 Raise("Answered");
